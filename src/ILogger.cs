@@ -1,0 +1,14 @@
+namespace Torritix.DordeTor.Client.Logger
+{
+    /// <summary>
+    /// Writes log messages.
+    /// </summary>
+    public interface ILogger
+    {
+        void Debug(string message);
+
+        void Info(string message);
+
+        void Error(string message);
+    }
+}
