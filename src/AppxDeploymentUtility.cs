@@ -418,7 +418,7 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
             DeploymentStatus result = DeploymentStatus.Unknown;
             try
             {
-                ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
+                using ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
                 if (deploymentResultProgress != null)
                 {
                     // Completed only sets the event; the result is read on this thread once the

@@ -96,7 +96,7 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                     }
                     else if (isUpgradeServiceRequired && appxInstalledNewerVersions != null && appxInstalledNewerVersions.Any())
                     {
-                        if (serviceVersion < appxUpgradeSupportedVersion)
+                        if (serviceVersion >= appxUpgradeSupportedVersion)
                         {
                             AutoUpgradeUtilities.InitiateAutoUpgradeSystemContext(EProcessArgument.AutoUpgradeOperation, installDir, _certificateUtility, _serviceWindowLauncher);
                         }

@@ -91,9 +91,11 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities.Tests
 
             utility.ClearReceivedCalls();
             utility.GetAppxInstalledVersionsForCurrentUser(_launcher).Returns(new List<Version> { new Version("4.5.4.0") });
+            helper.CheckAppxVersionAndUpdateForCurrentUser(false, _installDir);
+            _launcher.DidNotReceiveWithAnyArgs().StartProcess(default, default, default, default, default);
             helper.CheckAppxVersionAndUpdateForCurrentUser(true, _installDir);
             utility.DidNotReceiveWithAnyArgs().InstallAppxPackage(default, default, default, default, default);
-            _launcher.DidNotReceiveWithAnyArgs().StartProcess(default, default, default, default, default);
+            _launcher.Received(1).StartProcess(Path.Combine(_installDir, Path.GetFileName(Environment.ProcessPath)), "AutoUpgradeOperation", false, null, null);
 
             utility.GetAppxInstalledVersionsForCurrentUser(_launcher).Returns(new List<Version>());
             helper.CheckAppxVersionAndUpdateForCurrentUser(false, "");
