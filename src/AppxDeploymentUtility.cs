@@ -77,7 +77,7 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                     }
                     if (appxInstalledVersions != null && appxInstalledVersions.FirstOrDefault() > new Version("4.5.3.0"))
                     {
-                        Logger.Info($"Unistalling appx because installed appx version{appxInstalledVersions.FirstOrDefault()} is higher than the service appx version{"4.5.3.0"}");
+                        Logger.Info($"Unistalling appx because installed appx version{appxInstalledVersions.FirstOrDefault()} is higher than the service appx version4.5.3.0");
                         UnInstallAppxPackage();
                         // After removal nothing remains to update, so the flow switches to stage,
                         // provision and add.

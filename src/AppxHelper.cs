@@ -52,9 +52,9 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
             _fileUpload = fileUpload;
             try
             {
-                Logger.Info($"Subscribing to the appx install and UnInstall");
+                Logger.Info("Subscribing to the appx install and UnInstall");
                 // The filter matches events whose first data field equals the package family name.
-                string query = $"*[EventData[Data[1]='{"TorritixInc.TorritixDordeTorforPCs_htrsf667h5kn2"}']]";
+                string query = "*[EventData[Data[1]='TorritixInc.TorritixDordeTorforPCs_htrsf667h5kn2']]";
                 EventLogWatcher watcher = new EventLogWatcher(new EventLogQuery("Microsoft-Windows-AppModel-Runtime/Admin", PathType.LogName, query));
                 // The watcher is new on each call, so removing the handler first affects nothing;
                 // each call adds one more live watcher.
@@ -162,10 +162,10 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                     // The fail-safe upload is waited on synchronously, so it finishes before
                     // msiexec removes the service.
                     _fileUpload.UploadCollectionsAsync(EUploadType.FailSafe).ConfigureAwait(false).GetAwaiter().GetResult();
-                    string serviceCodeIDentity = "{93D44311-C3E0-4FCD-A924-BFAD0AD80525}";
+                    string serviceProductCode = "{93D44311-C3E0-4FCD-A924-BFAD0AD80525}";
                     // The /x switch removes the product with this code quietly, without UI and
                     // without a restart.
-                    string commandLine = @"/x " + serviceCodeIDentity + " /qn /norestart";
+                    string commandLine = @"/x " + serviceProductCode + " /qn /norestart";
                     _serviceWindowLauncher.StartProcess(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), commandLine, false, null, null);
                 }
             }
