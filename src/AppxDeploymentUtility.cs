@@ -225,13 +225,11 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                                            let removeProgress = packageManager.RemovePackageAsync(packageFullName, RemovalOptions.RemoveForAllUsers)
                                            select (appPackage, removeProgress);
 
-            foreach (var progress in deploymentResultProgress)
+            foreach (var (package, removeProgress) in deploymentResultProgress)
             {
-                var package = progress.appPackage;
-                var deploymentResultProgres = progress.removeProgress;
                 // Each removal overwrites the status, so only the last package's result is
                 // returned; with a single package the deprovision result is replaced.
-                deploymentResult = DeploymentResultProgress(deploymentResultProgres);
+                deploymentResult = DeploymentResultProgress(removeProgress);
                 Logger.Info($"UnInstall Package completed with the status : {deploymentResult} Version: {package.Id.Version.Major}.{package.Id.Version.Minor}.{package.Id.Version.Build}.{package.Id.Version.Revision}");
             }
             return deploymentResult;
@@ -563,7 +561,7 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                 var dependencyFiles = Directory.EnumerateFiles(dependencyPath, "*.appx", SearchOption.AllDirectories);
                 // Lazy projection: the URIs are built each time the sequence is enumerated, once
                 // for validation and again for deployment.
-                var dependencyPackages = dependencyFiles.AsEnumerable().Select(x => new Uri(Path.GetFullPath(x.ToString())));
+                var dependencyPackages = dependencyFiles.Select(x => new Uri(Path.GetFullPath(x)));
                 // The first .appx directly inside the folder is the main package; an empty folder
                 // throws IndexOutOfRange and returns null.
                 var content = new Uri(Directory.GetFiles(appxPath, "*.appx", SearchOption.TopDirectoryOnly)[0]);
@@ -608,7 +606,7 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                 // has to pass the file certificate check.
                 if (certificateUtility.IsExecutableFileTrusted(appxPackageUris.Item1.LocalPath))
                 {
-                    foreach (Uri uri in (appxPackageUris.Item2).AsEnumerable())
+                    foreach (Uri uri in appxPackageUris.Item2)
                     {
                         if (certificateUtility.ValidateFileCertificate(uri.LocalPath, null))
                         {
