@@ -252,15 +252,15 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                     // Using System is causing issues in enterprise scenario, Using current user SID to find the installed version to fix the
                     // failure upgrades to Appx only Main version in enterprise
                     WindowsIdentity impersonatedIdentity = serviceWindowLauncher.GetImpersonatedIdentity(true);
-                    string systemUser = impersonatedIdentity?.User.ToString();
+                    string currentUserSid = impersonatedIdentity?.User.ToString();
                     // The variable is not cleared between iterations, so once a match is found
                     // later packages are also counted even if this user does not have them.
                     Package packageForCurrentUser = null;
                     foreach (Package appPackage in appPackages)
                     {
-                        if (systemUser != null && appPackage.Id.FullName != null)
+                        if (currentUserSid != null && appPackage.Id.FullName != null)
                         {
-                            packageForCurrentUser = packageManager.FindPackageForUser(systemUser, appPackage.Id.FullName);
+                            packageForCurrentUser = packageManager.FindPackageForUser(currentUserSid, appPackage.Id.FullName);
                         }
                         if (packageForCurrentUser != null)
                         {
@@ -294,32 +294,32 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
             bool isInstalled = true;
             try
             {
-                PackageManager pm = new PackageManager();
+                PackageManager packageManager = new PackageManager();
                 Logger.Info("Checking Support Appx Package installed in the system");
-                IEnumerable<Package> packageObj = pm.FindPackages(PackageName);
-                if (!packageObj.Any() || packageObj.FirstOrDefault()?.Id.FullName == null)
+                IEnumerable<Package> appPackages = packageManager.FindPackages(PackageName);
+                if (!appPackages.Any() || appPackages.FirstOrDefault()?.Id.FullName == null)
                 {
                     return false;
                 }
                 // Only the first package found is checked; FindUsers lists the users who have that
                 // exact full name.
-                var pkgOtherUser = pm.FindUsers(packageObj.FirstOrDefault()?.Id.FullName);
-                if (pkgOtherUser == null || !pkgOtherUser.Any())
+                var packageUsers = packageManager.FindUsers(appPackages.FirstOrDefault()?.Id.FullName);
+                if (packageUsers == null || !packageUsers.Any())
                 {
                     Logger.Info("Appx package count is 0");
                     return false;
                 }
                 // With two or more users the package is treated as installed without looking at
                 // their states.
-                if (pkgOtherUser.Count() == 1)
+                if (packageUsers.Count() == 1)
                 {
-                    Logger.Info($"Appx package installed state is {pkgOtherUser.FirstOrDefault()?.InstallState}");
-                    if (pkgOtherUser.FirstOrDefault()?.InstallState == PackageInstallState.NotInstalled)
+                    Logger.Info($"Appx package installed state is {packageUsers.FirstOrDefault()?.InstallState}");
+                    if (packageUsers.FirstOrDefault()?.InstallState == PackageInstallState.NotInstalled)
                     {
                         return false;
                     }
                     // A staged package with one user entry still counts as installed.
-                    if (pkgOtherUser.FirstOrDefault()?.InstallState == PackageInstallState.Staged)
+                    if (packageUsers.FirstOrDefault()?.InstallState == PackageInstallState.Staged)
                     {
                         return true;
                     }
@@ -519,10 +519,10 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
         /// <summary>
         /// Deprovisions appx package for all users.
         /// </summary>
-        /// <param name="packageFullName">The package full name.</param>
+        /// <param name="packageFamilyName">The package family name.</param>
         /// <param name="packageManager">The packageManager.</param>
         /// <returns></returns>
-        private DeploymentStatus DeprovisionAppxPackageForAllUsers(string packageFullName, PackageManager packageManager)
+        private DeploymentStatus DeprovisionAppxPackageForAllUsers(string packageFamilyName, PackageManager packageManager)
         {
             DeploymentStatus result;
             try
@@ -530,9 +530,8 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                 DeploymentResult = null;
                 Logger.Info("DeProvision AppxPackage For AllUsers Started");
                 IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> deploymentResultProgress;
-                // The parameter receives the family name from both callers, so every provisioned
-                // version of the family is targeted.
-                deploymentResultProgress = packageManager.DeprovisionPackageForAllUsersAsync(packageFullName);
+                // Every provisioned version of the family is targeted.
+                deploymentResultProgress = packageManager.DeprovisionPackageForAllUsersAsync(packageFamilyName);
                 //Fetch DeploymentResult with Signaling
                 result = DeploymentResultProgress(deploymentResultProgress);
                 Logger.Info($"DeProvision AppxPackage For AllUsers Ended status {result}");
@@ -564,19 +563,19 @@ namespace Torritix.DordeTor.Client.AppxPackageUtilities
                 var dependencyPackages = dependencyFiles.Select(x => new Uri(Path.GetFullPath(x)));
                 // The first .appx directly inside the folder is the main package; an empty folder
                 // throws IndexOutOfRange and returns null.
-                var content = new Uri(Directory.GetFiles(appxPath, "*.appx", SearchOption.TopDirectoryOnly)[0]);
+                var appxPackageUri = new Uri(Directory.GetFiles(appxPath, "*.appx", SearchOption.TopDirectoryOnly)[0]);
                 // With no dependency files the method returns null and the install fails, even
                 // when the main package exists.
                 if (dependencyFiles.Any())
                 {
-                    var strings = dependencyFiles.ToList();
+                    var dependencyFileList = dependencyFiles.ToList();
                     int count = 0;
-                    strings.ForEach(uri =>
+                    dependencyFileList.ForEach(dependencyFile =>
                     {
-                        Logger.Info($"Dependency File {count + 1} -  {Path.GetFileName(uri)}"); count++;
+                        Logger.Info($"Dependency File {count + 1} -  {Path.GetFileName(dependencyFile)}"); count++;
                     });
 
-                    return Tuple.Create(content, dependencyPackages);
+                    return Tuple.Create(appxPackageUri, dependencyPackages);
                 }
                 else
                 {
